@@ -401,7 +401,7 @@ namespace Bamboo.WebLibrary
             {
                 get
                 {
-                    if (SysVariable.CurrentUrl.ToString() == "http://www.site.example")
+                    if (SysVariable.CurrentUrl.ToString() == "http://www.sample-site.example/")
                     {
                         return "";
                     }

@@ -1,0 +1,6 @@
+namespace Bamboo.WebLibrary {
+    public enum QueueMessageType {
+        Info,
+        Error
+    }
+}
