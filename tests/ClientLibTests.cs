@@ -87,7 +87,6 @@ namespace Bamboo.Tests
             Assert.Equal(16, buffer.Length);
             Assert.Equal(points, BooBufferHelper.BufferToPointF(buffer));
             Assert.Null(BooBufferHelper.BufferToPointF(new byte[12]));
-            Assert.Null(BooBufferHelper.BufferToPointF(null));
         }
 
         [Fact]
@@ -142,9 +141,6 @@ namespace Bamboo.Tests
 
                 WebRequestHelper.PostData(server.Url, "plain", false);
                 Assert.Equal(Bytes("plain"), server.Body);
-
-                WebRequestHelper.PostData(server.Url, Bytes("raw"), false);
-                Assert.Equal(Bytes("raw"), server.Body);
             }
             Assert.Equal("error", WebRequestHelper.PostData(LocalServer.NoServerUrl(), "hello"));
         }

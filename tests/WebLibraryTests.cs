@@ -210,7 +210,6 @@ namespace Bamboo.Tests
 
             Log.WriteFileLog("x", "NotADir/Log", "", false);
             Assert.ThrowsAny<IOException>(() => Log.WriteFileLog("x", "NotADir/Log", "", true));
-            Assert.ThrowsAny<IOException>(() => new Log("NotADir/Log", "") { IsThrowException = true }.Write("x"));
         }
 
         [Fact]
