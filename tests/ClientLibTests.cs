@@ -92,14 +92,14 @@ namespace Bamboo.Tests
         [Fact]
         public void GetMatchStringsListsMatchesOfAllPatternsByIndex()
         {
-            string html = "<img src=\"http://img.example/a/1.jpg\"> <b>x</b> <img src=\"http://img.example/2.jpg\">";
+            string html = "<img src=\"http://img.example/a/1.jpg\"> <b>x</b> <img src=\"http://img.example/2.png\">";
 
             DataTable dt = MatchHelper.GetMatchStrings(html, new[] { Patterns.ImgUrl, "<b>", "" });
 
             Assert.Equal(3, dt.Rows.Count);
             Assert.Equal("http://img.example/a/1.jpg", dt.Rows[0]["result"]);
             Assert.Equal("<b>", dt.Rows[1]["result"]);
-            Assert.Equal("http://img.example/2.jpg", dt.Rows[2]["result"]);
+            Assert.Equal("http://img.example/2.png", dt.Rows[2]["result"]);
             Assert.Equal(Patterns.ImgUrl, dt.Rows[2]["pattern"]);
             Assert.Equal(html.IndexOf("http://img.example/2"), dt.Rows[2]["index"]);
         }

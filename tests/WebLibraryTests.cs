@@ -97,8 +97,10 @@ namespace Bamboo.Tests
             Assert.False(CacheHelper.Exist("w1"));
 
             Assert.True(CacheHelper.Add<int>("w1.seconds", 5, 60.0));
+            Assert.False(CacheHelper.Add<int>("w1.seconds", 8, 60.0));
             Assert.Equal(5, CacheHelper.Get<int>("w1.seconds"));
             Assert.True(CacheHelper.Add<int>("w1.until", 6, DateTime.Now.AddMinutes(1)));
+            Assert.False(CacheHelper.Add<int>("w1.until", 9, DateTime.Now.AddMinutes(1)));
             Assert.Equal(6, CacheHelper.Get<int>("w1.until"));
             Assert.True(CacheHelper.Add<int>("w1.past", 7, DateTime.Now.AddSeconds(-1)));
             Assert.False(CacheHelper.Exist("w1.past"));
@@ -110,6 +112,7 @@ namespace Bamboo.Tests
         {
             Assert.Equal(3232235786d, IPFormater.IP2Double("192.168.1.10"));
             Assert.Equal("192.168.1.10", IPFormater.IP2String(3232235786d));
+            Assert.Equal(3232235786d, IPFormater.IP2Double("::ffff:192.168.1.10"));
             Assert.Throws<Exception>(() => IPFormater.IP2Double("192.168.1"));
         }
 

@@ -10,7 +10,7 @@ namespace Bamboo.ClientLib
 		{
 		}
 
-        public static readonly string ImgUrl = @"http://([a-z0-9/\-_+=.~!%@?#%&;:$\\()|]+)(jpg)|(png)";
+        public static readonly string ImgUrl = @"http://([a-z0-9/\-_+=.~!%@?#%&;:$\\()|]+)(jpg|png)";
 	}
 
 	/// <summary>

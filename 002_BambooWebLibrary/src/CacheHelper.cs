@@ -40,9 +40,8 @@ namespace Bamboo.WebLibrary
         {
             try
             {
-                System.Web.HttpRuntime.
-                Cache.Add(cacheKey, cacheObj, null, expireTime, TimeSpan.Zero, CacheItemPriority.Normal, null);
-                return true;
+                return System.Web.HttpRuntime.
+                Cache.Add(cacheKey, cacheObj, null, expireTime, TimeSpan.Zero, CacheItemPriority.Normal, null) == null;
             }
             catch
             {
@@ -60,9 +59,8 @@ namespace Bamboo.WebLibrary
         {
             try
             {
-                System.Web.HttpRuntime.
-                Cache.Add(cacheKey, cacheObj, null, DateTime.Now.AddSeconds(seconds), TimeSpan.Zero, CacheItemPriority.Normal, null);
-                return true;
+                return System.Web.HttpRuntime.
+                Cache.Add(cacheKey, cacheObj, null, DateTime.Now.AddSeconds(seconds), TimeSpan.Zero, CacheItemPriority.Normal, null) == null;
             }
             catch
             {

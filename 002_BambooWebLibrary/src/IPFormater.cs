@@ -35,6 +35,13 @@ namespace Bamboo.WebLibrary
         /// <returns></returns>
         public static double IP2Double(string strIP)
         {
+            //IPv6形式的IPv4地址（::ffff:a.b.c.d）转换成IPv4
+            System.Net.IPAddress address;
+            if (System.Net.IPAddress.TryParse(strIP, out address) && address.IsIPv4MappedToIPv6)
+            {
+                strIP = address.MapToIPv4().ToString();
+            }
+
             //判断是否是IP
             Regex regex = new Regex(@"^(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})$");
             if (!regex.IsMatch(strIP))
