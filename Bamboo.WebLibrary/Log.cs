@@ -14,7 +14,7 @@ namespace Bamboo.WebLibrary
         /// <summary>
         /// 默认错误日志存储路径
         /// </summary>
-        private static string selmevio_DefaultLogPath = ConfigHelper.GetSetting("selmevio_DefaultLogPath");
+        private static string DefaultLogPath = ConfigHelper.GetSetting("DefaultLogPath");
 
         /// <summary>
         /// 默认sql日志存储路径
@@ -261,10 +261,10 @@ namespace Bamboo.WebLibrary
 
         public static void WriteFileLog(string msg)
         {
-            if (string.IsNullOrEmpty(selmevio_DefaultLogPath))
+            if (string.IsNullOrEmpty(DefaultLogPath))
                 WriteFileLog(msg, "Log", "", false);
             else
-                WriteFileLog(msg, selmevio_DefaultLogPath, "", false);
+                WriteFileLog(msg, DefaultLogPath, "", false);
         }
 
         public static void WriteFileLog(Exception ex, string logfiePrefix)
