@@ -114,7 +114,7 @@ namespace Bamboo.ClientLib
 					BitConverter.GetBytes(tmpBuffer.Length).CopyTo(buffer, offset);
 					offset += 4;
 					tmpBuffer.CopyTo(buffer, offset);
-					offset += ((byte[])appendBuffer[i]).Length;
+					offset += tmpBuffer.Length;
 				}
 			}
 

@@ -37,7 +37,7 @@ namespace Bamboo.ClientLib
 			if (isDESEncoder)
 			{
 				//进行DES加密
-				buffer = (byte[])SecurityHelper.DESEncoder(buffer, SecurityHelper.key);
+				buffer = SecurityHelper.DESEncoder(buffer, SecurityHelper.key);
 			}
 
 			WebRequest webRequest;
@@ -170,7 +170,7 @@ namespace Bamboo.ClientLib
 		/// <returns></returns>
 		public static byte[] PostDataReturnBytes(string url, byte[] buffer)
 		{
-			buffer = (byte[])SecurityHelper.DESEncoder(buffer, SecurityHelper.key);
+			buffer = SecurityHelper.DESEncoder(buffer, SecurityHelper.key);
 
 			byte[] resultBuffer = null;
 
