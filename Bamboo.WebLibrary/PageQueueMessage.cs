@@ -18,21 +18,21 @@ namespace Bamboo.WebLibrary {
         }
 
         public static IList<PageQueueMessage> GetPageQueueMessage() {
-            object obj2 = HttpContext.Current.Items[PageQueueMessageKey];
-            if (obj2 == null) {
+            object queue = HttpContext.Current.Items[PageQueueMessageKey];
+            if (queue == null) {
                 return null;
             }
-            return (List<PageQueueMessage>)obj2;
+            return (List<PageQueueMessage>)queue;
         }
 
         public static void QueueMessage(PageQueueMessage queueMessage) {
             List<PageQueueMessage> list;
-            object obj2 = HttpContext.Current.Items[PageQueueMessageKey];
-            if (obj2 == null) {
+            object queue = HttpContext.Current.Items[PageQueueMessageKey];
+            if (queue == null) {
                 list = new List<PageQueueMessage>();
             }
             else {
-                list = (List<PageQueueMessage>)obj2;
+                list = (List<PageQueueMessage>)queue;
             }
             list.Add(queueMessage);
             HttpContext.Current.Items[PageQueueMessageKey] = list;
